@@ -14,7 +14,6 @@ namespace PnP.BLL
 
     using OfficeDevPnP.Core.Sites;
 
-    using Microsoft.SharePoint.Client.WebParts;
     using System.Linq;
     using System.Net.Http;
     using System.Net;

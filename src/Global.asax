@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="PnP.BLL.WebApiApplication" Language="C#" %>

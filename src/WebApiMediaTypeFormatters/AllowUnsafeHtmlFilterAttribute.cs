@@ -1,0 +1,8 @@
+namespace Meldevia365.BLL.WebApiMediaTypeFormatters
+{
+    using System;
+
+    public class AllowUnsafeHtmlFilterAttribute : Attribute
+    {
+    }
+}
