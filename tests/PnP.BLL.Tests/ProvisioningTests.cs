@@ -47,8 +47,8 @@ namespace PnP.BLL.Tests
             Directory.CreateDirectory(SharePointServer.SiteFolder(listed));
             File.WriteAllText(Path.Combine(SharePointServer.SiteFolder(listed), "components.json"), "[{\"ComponentType\": 2, \"Name\": \"People Directory\"}, {\"ComponentType\": 1, \"Name\": \"People Directory\"}]");
 
-            Assert.Equal("OK - OOTBSiteSample1", Post(Api, new { SiteUrl = plain, ProvisionActionName = "OOTBSiteSample1" }).Item2);
-            Assert.Equal("OK - OOTBSiteSample1", Post(Api + "/ootbsite?provisionActionName=OOTBSiteSample1&url=" + Uri.EscapeDataString(listed)).Item2);
+            Assert.Equal("OK - OOTBSiteSample1", (string)Post(Api, new { SiteUrl = plain, ProvisionActionName = "OOTBSiteSample1" }).Item2);
+            Assert.Equal("OK - OOTBSiteSample1", (string)Post(Api + "/ootbsite?provisionActionName=OOTBSiteSample1&url=" + Uri.EscapeDataString(listed)).Item2);
 
             Assert.Equal("[" + Design1Text + "]", Page(plain, "home.aspx")["Controls"].ToString(Formatting.None));
             Assert.Equal("[" + Design1Text + ",{\"WebPart\":\"People Directory\",\"Order\":1}]", Page(listed, "home.aspx")["Controls"].ToString(Formatting.None));
@@ -73,7 +73,7 @@ namespace PnP.BLL.Tests
         {
             var reply = Post(Api, new { SiteUrl = NewSite(), ProvisionActionName = "Nope" });
             Assert.Equal(HttpStatusCode.InternalServerError, reply.Item1);
-            Assert.Equal("Site design: 'Nope' not found", reply.Item2["ExceptionMessage"]);
+            Assert.Equal("Site design: 'Nope' not found", (string)reply.Item2["ExceptionMessage"]);
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace PnP.BLL.Tests
 
             var reply = Post(Api, new { SiteUrl = site, ProvisionActionName = "PnPTemplate", PnPTemplate = template });
 
-            Assert.Equal("\r\nMessage: Progress - Applying template T1\r\nMessage: Warning - The stand-in does not keep Lists: skipped\r\nMessage: Progress - ClientSidePage A.aspx", reply.Item2);
+            Assert.Equal("\r\nMessage: Progress - Applying template T1\r\nMessage: Warning - The stand-in does not keep Lists: skipped\r\nMessage: Progress - ClientSidePage A.aspx", (string)reply.Item2);
             Assert.Equal("[{\"Text\":\"Hi\"},{\"WebPart\":\"Image\",\"Order\":2,\"JsonControlData\":\"{}\"}]", Page(site, "a.aspx")["Controls"].ToString(Formatting.None));
         }
 
@@ -112,8 +112,8 @@ namespace PnP.BLL.Tests
             Assert.StartsWith("OK - OOTBSiteDesign2: \r\nMessage: Progress - Applying template TEMPLATE-0D29EAF7385041C2BE5D330E6983D6E2", reply);
             var page = Page(site, "home.aspx");
             Assert.True((bool)page["Published"]);
-            Assert.Equal("Meldevia Provisioning Testing Site design OOTBSiteDesign2 ...", page["Controls"][0]["Text"]);
-            Assert.Equal("Custom", page["Controls"][1]["WebPart"]);
+            Assert.Equal("Meldevia Provisioning Testing Site design OOTBSiteDesign2 ...", (string)page["Controls"][0]["Text"]);
+            Assert.Equal("Custom", (string)page["Controls"][1]["WebPart"]);
         }
     }
 }
