@@ -160,7 +160,6 @@ namespace OfficeDevPnP.Core.Framework.Provisioning.ObjectHandlers
                     page.AddControl(control.WebPartType == "Text" ? new ClientSideText { Text = control.Text } : (object)new JObject { ["WebPart"] = control.WebPartType, ["Order"] = control.Order, ["JsonControlData"] = control.JsonControlData });
                 }
 
-                page.Save();
                 page.Publish();
                 report("ClientSidePage " + templatePage.PageName, ProvisioningMessageType.Progress);
             }
