@@ -56,9 +56,10 @@ namespace PnP.BLL
                 ProvisioningTemplateApplyingInformation ptai = new ProvisioningTemplateApplyingInformation();
                 ptai.MessagesDelegate = (string message, ProvisioningMessageType messageType) => { Log(String.Format("Message: {0} - {1}", messageType, message)); };
 
+                string tempFile = null;
                 try
                 {
-                    var tempFile = Path.GetTempFileName();
+                    tempFile = Path.GetTempFileName();
                     System.IO.File.WriteAllText(tempFile, template.Trim());
 
                     XMLTemplateProvider provider = new XMLFileSystemTemplateProvider(Path.GetTempPath(), string.Empty);
@@ -69,6 +70,11 @@ namespace PnP.BLL
                 catch (Exception e)
                 {
                     Log(e.ToString());
+                }
+                finally
+                {
+                    if (tempFile != null)
+                        System.IO.File.Delete(tempFile);
                 }
             }
 
@@ -86,6 +92,7 @@ namespace PnP.BLL
                 Description = descr,
                 Classification = classification,
                 IsPublic = isPublic,
+                Lcid = Convert.ToUInt32(lcid),
             };
 
             var responseContext = await tenantContext.CreateSiteAsync(siteCollectionCreationInformation);
@@ -106,6 +113,7 @@ namespace PnP.BLL
                 Description = descr,
                 Classification = classification,
                 IsPublic = isPublic,
+                Lcid = Convert.ToUInt32(lcid),
             };
 
             var responseContext = await CreateAsyncSpecial(accessToken, tenantContext, httpClient, siteCollectionCreationInformation);
@@ -138,6 +146,8 @@ namespace PnP.BLL
 
             Dictionary<string, object> optionalParams = new Dictionary<string, object>();
             optionalParams.Add("Description", siteCollectionCreationInformation.Description != null ? siteCollectionCreationInformation.Description : "");
+            optionalParams.Add("Classification", siteCollectionCreationInformation.Classification != null ? siteCollectionCreationInformation.Classification : "");
+            optionalParams.Add("CreationOptions", new { results = new[] { "SPSiteLanguage:" + siteCollectionCreationInformation.Lcid } });
             body.Add("optionalParams", optionalParams);
 
             var stringContent = new StringContent(JsonConvert.SerializeObject(body));
@@ -233,7 +243,7 @@ namespace PnP.BLL
         {
             ClearLog();
 
-            var templateName = "OOTBSiteDesign2Template.xml";
+            var templateName = "OOTBSiteDesign2Template" + Guid.NewGuid().ToString("N") + ".xml";
 
             var templateDir = Path.GetTempPath();
 
@@ -246,6 +256,7 @@ namespace PnP.BLL
 
             XMLTemplateProvider provider = new XMLFileSystemTemplateProvider(templateDir, string.Empty);
             ProvisioningTemplate provisioningTemplate = provider.GetTemplate(templateName);
+            System.IO.File.Delete(tempFile);
 
             ctx.Web.ApplyProvisioningTemplate(provisioningTemplate, ptai);
 
@@ -286,6 +297,7 @@ namespace PnP.BLL
 
     public class OOTBSites
     {
+        [ThreadStatic]
         private static string logcontent = "";
 
         public static string ProvisionOOTBSite(ClientContext ctx, string ProvisionActionName)
@@ -337,7 +349,7 @@ namespace PnP.BLL
         {
             ClearLog();
 
-            var templateName = "OOTBSiteDesign2Template.xml";
+            var templateName = "OOTBSiteDesign2Template" + Guid.NewGuid().ToString("N") + ".xml";
 
             var templateDir = Path.GetTempPath();
 
@@ -350,6 +362,7 @@ namespace PnP.BLL
 
             XMLTemplateProvider provider = new XMLFileSystemTemplateProvider(templateDir, string.Empty);
             ProvisioningTemplate provisioningTemplate = provider.GetTemplate(templateName);
+            System.IO.File.Delete(tempFile);
 
             ctx.Web.ApplyProvisioningTemplate(provisioningTemplate, ptai);
 

@@ -5,6 +5,7 @@ namespace SharePoint.StandIn
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Http;
     using System.Threading;
@@ -22,7 +23,7 @@ namespace SharePoint.StandIn
             return Path.Combine(Path.GetTempPath(), "sharepoint", (uri.Host + uri.AbsolutePath).TrimEnd('/').ToLowerInvariant());
         }
 
-        public static string CreateSite(string tenantUrl, string alias, string displayName, string description)
+        public static string CreateSite(string tenantUrl, string alias, string displayName, string description, string classification, uint language)
         {
             var siteUrl = new Uri(tenantUrl).GetLeftPart(UriPartial.Authority) + "/sites/" + alias;
             var folder = SiteFolder(siteUrl);
@@ -32,7 +33,7 @@ namespace SharePoint.StandIn
             }
 
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "site.json"), JsonConvert.SerializeObject(new { DisplayName = displayName, Description = description }, Formatting.Indented));
+            File.WriteAllText(Path.Combine(folder, "site.json"), JsonConvert.SerializeObject(new { DisplayName = displayName, Description = description, Classification = classification, Language = language }, Formatting.Indented));
             return siteUrl;
         }
 
@@ -49,9 +50,10 @@ namespace SharePoint.StandIn
             }
 
             var body = JObject.Parse(await request.Content.ReadAsStringAsync());
+            var language = body.SelectToken("optionalParams.CreationOptions.results")?.Select(o => (string)o).FirstOrDefault(o => o.StartsWith("SPSiteLanguage:"));
             try
             {
-                var siteUrl = CreateSite(request.RequestUri.AbsoluteUri, (string)body["alias"], (string)body["displayName"], (string)body["optionalParams"]?["Description"]);
+                var siteUrl = CreateSite(request.RequestUri.AbsoluteUri, (string)body["alias"], (string)body["displayName"], (string)body["optionalParams"]?["Description"], (string)body["optionalParams"]?["Classification"], language == null ? 0 : uint.Parse(language.Substring("SPSiteLanguage:".Length)));
                 return Reply(HttpStatusCode.OK, new { d = new { CreateGroupEx = new { SiteStatus = 2, SiteUrl = siteUrl } } });
             }
             catch (InvalidOperationException e)

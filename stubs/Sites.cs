@@ -17,13 +17,15 @@ namespace OfficeDevPnP.Core.Sites
         public string Classification { get; set; }
 
         public bool IsPublic { get; set; }
+
+        public uint Lcid { get; set; }
     }
 
     public static class SiteCollection
     {
         public static Task<ClientContext> CreateSiteAsync(this ClientContext clientContext, TeamSiteCollectionCreationInformation siteCollectionCreationInformation)
         {
-            var siteUrl = SharePointServer.CreateSite(clientContext.Web.Url, siteCollectionCreationInformation.Alias, siteCollectionCreationInformation.DisplayName, siteCollectionCreationInformation.Description);
+            var siteUrl = SharePointServer.CreateSite(clientContext.Web.Url, siteCollectionCreationInformation.Alias, siteCollectionCreationInformation.DisplayName, siteCollectionCreationInformation.Description, siteCollectionCreationInformation.Classification, siteCollectionCreationInformation.Lcid);
             return Task.FromResult(clientContext.Clone(siteUrl));
         }
     }
