@@ -1,6 +1,7 @@
 namespace PnP.BLL
 {
     using Microsoft.SharePoint.Client;
+    using System.Threading;
     using System.Threading.Tasks;
     using Meldevia365.BLL.Factories;
 
@@ -51,7 +52,7 @@ namespace PnP.BLL
 
             using (var ctx = _sharepointContextFactory.GetAppOnlyClientContext(url))
             {
-                ctx.RequestTimeout = -1;
+                ctx.RequestTimeout = Timeout.Infinite;
 
                 ProvisioningTemplateApplyingInformation ptai = new ProvisioningTemplateApplyingInformation();
                 ptai.MessagesDelegate = (string message, ProvisioningMessageType messageType) => { Log(String.Format("Message: {0} - {1}", messageType, message)); };
@@ -83,7 +84,7 @@ namespace PnP.BLL
 
         public async Task<string> CreateModernTeamSite(ClientContext tenantContext, string alias, string displayName, string descr, string classification, bool isPublic = true, string lcid = "1033")
         {
-            tenantContext.RequestTimeout = -1;
+            tenantContext.RequestTimeout = Timeout.Infinite;
 
             var siteCollectionCreationInformation = new TeamSiteCollectionCreationInformation
             {
@@ -104,7 +105,7 @@ namespace PnP.BLL
 
         public async Task<string> CreateModernTeamSiteMeldeviaSpecial(string accessToken, ClientContext tenantContext, HttpClient httpClient, string alias, string displayName, string descr, string classification, bool isPublic = true, string lcid = "1033")
         {
-            tenantContext.RequestTimeout = -1;
+            tenantContext.RequestTimeout = Timeout.Infinite;
 
             var siteCollectionCreationInformation = new TeamSiteCollectionCreationInformation
             {
@@ -195,7 +196,7 @@ namespace PnP.BLL
         {
             using (var ctx = _sharepointContextFactory.GetAppOnlyClientContext(url))
             {
-                ctx.RequestTimeout = -1;
+                ctx.RequestTimeout = Timeout.Infinite;
 
                 if (ProvisionActionName == "OOTBSiteSample1")
                     return OOTBSiteDesign1(ctx);
