@@ -223,11 +223,11 @@ namespace PnP.BLL
             IEnumerable<ClientSideComponent> components = page.AvailableClientSideComponents();
             var wpName = "People Directory";
 
-            var PeopleDirectory = components.Where(wp => wp.ComponentType == 1 && wp.Name == wpName).FirstOrDefault();
+            var peopleDirectoryComponent = components.Where(wp => wp.ComponentType == 1 && wp.Name == wpName).FirstOrDefault();
 
-            if (PeopleDirectory != null)
+            if (peopleDirectoryComponent != null)
             {
-                ClientSideWebPart peopleDirectory = new ClientSideWebPart(PeopleDirectory)
+                ClientSideWebPart peopleDirectory = new ClientSideWebPart(peopleDirectoryComponent)
                 {
                     Order = 1
                 };
@@ -329,11 +329,11 @@ namespace PnP.BLL
             IEnumerable<ClientSideComponent> components = page.AvailableClientSideComponents();
             var wpName = "People Directory";
 
-            var PeopleDirectory = components.Where(wp => wp.ComponentType == 1 && wp.Name == wpName).FirstOrDefault();
+            var peopleDirectoryComponent = components.Where(wp => wp.ComponentType == 1 && wp.Name == wpName).FirstOrDefault();
 
-            if (PeopleDirectory != null)
+            if (peopleDirectoryComponent != null)
             {
-                ClientSideWebPart peopleDirectory = new ClientSideWebPart(PeopleDirectory)
+                ClientSideWebPart peopleDirectory = new ClientSideWebPart(peopleDirectoryComponent)
                 {
                     Order = 1
                 };
