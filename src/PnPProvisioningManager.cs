@@ -17,7 +17,6 @@ namespace PnP.BLL
 
     using System.Linq;
     using System.Net.Http;
-    using System.Net;
 
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -189,7 +188,7 @@ namespace PnP.BLL
                 throw new Exception(await response.Content.ReadAsStringAsync());
             }
 
-            return await Task.Run(() => { return responseContext; });
+            return responseContext;
         }
 
         public string ProvisionOOTBSite(string url, string ProvisionActionName)
@@ -265,7 +264,7 @@ namespace PnP.BLL
         }
         private string GetTemplateSample()
         {
-            var ret = @"
+            return @"
 <?xml version=""1.0""?>
 <pnp:Provisioning xmlns:pnp=""http://schemas.dev.office.com/PnP/2018/01/ProvisioningSchema"">
   <pnp:Preferences Generator=""OfficeDevPnP.Core, Version=2.25.1804.1, Culture=neutral, PublicKeyToken=5e633289e95c321a"" />
@@ -292,7 +291,6 @@ namespace PnP.BLL
   </pnp:Templates>
 </pnp:Provisioning>
 ";
-            return ret;
         }
     }
 
@@ -384,7 +382,7 @@ namespace PnP.BLL
         }
         private static string GetTemplateSample()
         {
-            var ret = @"
+            return @"
 <?xml version=""1.0""?>
 <pnp:Provisioning xmlns:pnp=""http://schemas.dev.office.com/PnP/2018/01/ProvisioningSchema"">
   <pnp:Preferences Generator=""OfficeDevPnP.Core, Version=2.25.1804.1, Culture=neutral, PublicKeyToken=5e633289e95c321a"" />
@@ -411,7 +409,6 @@ namespace PnP.BLL
   </pnp:Templates>
 </pnp:Provisioning>
 ";
-            return ret;
         }
         #endregion
     }
